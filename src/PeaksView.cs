@@ -6,7 +6,6 @@ using System;
 using System.Windows;
 using System.Windows.Media;
 
-// ── Pure WPF waveform graphics; no audio/log transform ───────────────
 internal sealed class PeaksView : FrameworkElement {
   public double[] Peaks; public double Start; public double End = 1; public double Progress;
   protected override void OnRender(DrawingContext g) {

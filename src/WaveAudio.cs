@@ -10,7 +10,6 @@ using System.IO;
 using System.Text;
 using System.Threading;
 
-// Bounded chunk inspection with multi-channel peaks and protected frame-aligned export.
 sealed class WaveAudio {
   public readonly string PathName;
   /// <summary>

@@ -15,7 +15,6 @@ using System.Threading.Tasks;
 using System.Windows.Forms;
 
 namespace Productivity {
-  // One native, pressure-safe feedback surface shared by the suite.
   sealed class FeedbackWindow : Form {
     /// <summary>
     /// MaxLength 0 removes the Windows Forms length limit.
