@@ -241,8 +241,7 @@ internal sealed class FlickWindow : Window
     void FillRecent()
     {
         recent.Items.Clear();
-        foreach (string entry in files.Recent()) {
-            string file = entry;
+        foreach (string file in files.Recent()) {
             var item = new MenuItem { Header = System.IO.Path.GetFileName(file).Replace("_", "__"), ToolTip = file };
             item.Click += (s, e) => Safe(() => Open(file));
             recent.Items.Add(item);

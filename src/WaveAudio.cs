@@ -122,9 +122,8 @@ sealed class WaveAudio {
     // The source is checked before LocalFiles.Save is called, so a changed source throws first.
     using (FileStream input = Source())
     LocalFiles.Save(path, output => {
-      Action<string> write;
       using (BinaryWriter w = new BinaryWriter(output, Encoding.ASCII, true)) {
-      write = t => w.Write(Encoding.ASCII.GetBytes(t));
+      Action<string> write = t => w.Write(Encoding.ASCII.GetBytes(t));
       write("RIFF"); w.Write((uint)riffSize); write("WAVE");
       write("fmt "); w.Write(header.Length); w.Write(header);
       if ((header.Length & 1) == 1) w.Write((byte)0);
