@@ -10,7 +10,6 @@ using System.Linq;
 using System.Text;
 using System.Web.Script.Serialization;
 
-// Recent files, protected outputs and whole-file saves.
 sealed class LocalFiles {
   private const int Kept = 10;
   private readonly string file;

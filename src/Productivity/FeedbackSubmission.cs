@@ -12,7 +12,6 @@ using System.Threading.Tasks;
 using System.Web.Script.Serialization;
 
 namespace Productivity {
-  // A report to send, kept unchanged across retries.
   sealed class FeedbackSubmission {
     private readonly string product, type, name, message, id = Guid.NewGuid().ToString("N");
     internal FeedbackSubmission(string product, string type, string name, string message) { this.product = product; this.type = type; this.name = name; this.message = message; }

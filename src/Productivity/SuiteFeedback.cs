@@ -11,7 +11,6 @@ using System.Linq;
 using System.Web.Script.Serialization;
 
 namespace Productivity {
-  // Reports saved on this device for any product of the suite.
   sealed class SuiteFeedback {
     public sealed class Report {
       public string product, kind, name, message; public DateTime saved;
